@@ -61,6 +61,10 @@ namespace PrintServerV2
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // Registers the print: protocol on the first run. Its confirmation box is the first
+            // window, so it comes after the two calls above and on the thread that runs the
+            // message loop, the one that Application.Exit stops under Mono.
+            ClassDocs.CreateProtocol();
             Application.Run(new MyApplicationContext());
         }
 
