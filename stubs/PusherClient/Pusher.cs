@@ -140,15 +140,18 @@ namespace PusherClient
             {
                 await OpenAsync().ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (PusherException error)
             {
-                PusherException error = ex as PusherException ?? new PusherException("Connection failed: " + ex.Message, ex);
                 Error?.Invoke(this, error);
                 SetState(ConnectionState.Disconnected);
-                throw error;
+                throw;
             }
         }
 
+        /// <summary>
+        /// Opens one connection and waits for pusher:connection_established; any failure is
+        /// thrown as a PusherException.
+        /// </summary>
         private async Task OpenAsync()
         {
             SetState(ConnectionState.Connecting);
@@ -156,7 +159,14 @@ namespace PusherClient
             // Continuations run on the pool, so the caller of ConnectAsync never runs on the
             // receiving thread.
             established = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            await socket.ConnectAsync(uri, CancellationToken.None).ConfigureAwait(false);
+            try
+            {
+                await socket.ConnectAsync(uri, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                throw new PusherException("Connection failed: " + ex.Message, ex);
+            }
             _ = ReceiveAsync(socket, established);
             await established.Task.ConfigureAwait(false);
         }
@@ -174,9 +184,10 @@ namespace PusherClient
             }
             catch (Exception ex)
             {
-                if (!connected.TrySetException(new PusherException("Connection lost: " + ex.Message, ex)))
+                PusherException error = new PusherException("Connection lost: " + ex.Message, ex);
+                if (!connected.TrySetException(error))
                 {
-                    Error?.Invoke(this, new PusherException("Connection lost: " + ex.Message, ex));
+                    Error?.Invoke(this, error);
                 }
             }
             if (connected.Task.Status == TaskStatus.RanToCompletion)
@@ -197,9 +208,9 @@ namespace PusherClient
                     await OpenAsync().ConfigureAwait(false);
                     return;
                 }
-                catch (Exception ex)
+                catch (PusherException error)
                 {
-                    Error?.Invoke(this, ex as PusherException ?? new PusherException("Reconnection failed: " + ex.Message, ex));
+                    Error?.Invoke(this, error);
                     SetState(ConnectionState.Disconnected);
                 }
             }
