@@ -13,7 +13,7 @@ namespace PrintServerV2
     {
         public static ConnectionState stated;
         [STAThread]
-        static async Task Main()
+        static void Main()
 
         {
             // Any other process with the same name counts as a running instance, so a renamed copy
@@ -41,7 +41,7 @@ namespace PrintServerV2
             // The channel name joins the Domain and PrintUuid settings, so each shop and print
             // station gets its own channel; a missing setting throws before any connection is
             // attempted.
-            var channel = await pusher.SubscribeAsync("PrintPos-" + ConfigurationManager.AppSettings.Get("Domain").ToString() + "-" + ConfigurationManager.AppSettings.Get("PrintUuid").ToString()).ConfigureAwait(false);
+            var channel = pusher.SubscribeAsync("PrintPos-" + ConfigurationManager.AppSettings.Get("Domain").ToString() + "-" + ConfigurationManager.AppSettings.Get("PrintUuid").ToString()).GetAwaiter().GetResult();
 
             // The handler is bound before connecting so no Print event arriving right after
             // connection is missed.
@@ -53,9 +53,8 @@ namespace PrintServerV2
             // then reports the status.
             try
             {
-                // ConfigureAwait(false) means the code after this, including Application.Run, may
-                // continue on a pool thread rather than the STA thread.
-                await pusher.ConnectAsync().ConfigureAwait(false);
+                // Waits on this thread, so Application.Run below runs on the STA main thread.
+                pusher.ConnectAsync().GetAwaiter().GetResult();
             }
             catch (Exception) { }
 
