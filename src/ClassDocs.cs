@@ -1145,7 +1145,7 @@ namespace PrintServerV2
                 RegistryKey openProd = shellProd.CreateSubKey("open");
                 openProd.SetValue(null, "");
                 RegistryKey commandProd = openProd.CreateSubKey("command");
-                commandProd.SetValue(null, "\"D:\\Repos\\PrintServer\\PrintServer\\bin\\Debug\\PrintServer.exe\" \"%1\"");
+                commandProd.SetValue(null, "\"" + Application.ExecutablePath + "\" \"%1\"");
 
                 MessageBox.Show("Protocolo registrado en el SO :)", "PrintApp", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

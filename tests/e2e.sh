@@ -117,6 +117,7 @@ first=$!
 wait_for 60 shown '^PrintApp$' || fail "no confirmation of the print: protocol on the first run"
 click_window '^OK$'
 wait_for 10 test -f "$work/registry/ClassesRoot/print/shell/open/command/values.xml" || fail "the print: protocol is not registered"
+grep -qF "$(realpath "$exe")" "$work/registry/ClassesRoot/print/shell/open/command/values.xml" || fail "the print: protocol does not start this program"
 step "the print: protocol is registered on the first run"
 
 wait_for 30 connected 1 || fail "not connected to the Pusher service"
