@@ -1146,9 +1146,14 @@ namespace PrintServerV2
                 openProd.SetValue(null, "");
                 RegistryKey commandProd = openProd.CreateSubKey("command");
                 commandProd.SetValue(null, "\"" + Application.ExecutablePath + "\" \"%1\"");
+                commandProd.Close();
+                openProd.Close();
+                shellProd.Close();
+                appProd.Close();
 
                 MessageBox.Show("Protocolo registrado en el SO :)", "PrintApp", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
+            key?.Close();
         }
 
         /// <summary>
