@@ -21,6 +21,7 @@ trap stop EXIT
 fail() {
     echo "e2e: FAIL: $1"
     echo "--- program output:"; cat "$work/app.log" 2>/dev/null
+    echo "--- tray host output:"; cat "$work/trayer.log" 2>/dev/null
     exit 1
 }
 
@@ -53,20 +54,20 @@ click_window() {
 
 # tray_click BUTTON [REPEAT]: clicks the program's icon, the one icon that trayer holds.
 tray_click() {
-    local WIDTH HEIGHT X Y WINDOW SCREEN
+    local WIDTH=0 HEIGHT=0 X=0 Y=0 WINDOW SCREEN
     eval "$(xdotool getwindowgeometry --shell "$(xdotool search --name '^panel$' | head -n 1)")"
     xdotool mousemove $((X + WIDTH / 2)) $((Y + HEIGHT / 2)) click --repeat "${2:-1}" --delay 80 "$1"
 }
 
 icon_docked() {
-    local WIDTH HEIGHT X Y WINDOW SCREEN
+    local WIDTH=0 HEIGHT=0 X=0 Y=0 WINDOW SCREEN
     eval "$(xdotool getwindowgeometry --shell "$(xdotool search --name '^panel$' | head -n 1)")"
     [ "$WIDTH" -gt 10 ]
 }
 
 # menu ITEM: opens the tray menu and clicks its item ITEM, counted from 0; items are 22 pixels.
 menu() {
-    local w menu_window="" WIDTH HEIGHT X Y WINDOW SCREEN
+    local w menu_window="" WIDTH=0 HEIGHT=0 X=0 Y=0 WINDOW SCREEN
     tray_click 3
     for _ in $(seq 50); do
         for w in $(xdotool search --onlyvisible --name '^$'); do
