@@ -4,7 +4,6 @@ using PusherClient;
 using System;
 using System.Configuration;
 using System.Diagnostics;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PrintServerV2
