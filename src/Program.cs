@@ -102,7 +102,7 @@ namespace PrintServerV2
 
                 TrayIcon = new NotifyIcon();
                 TrayIcon.BalloonTipIcon = ToolTipIcon.Info;
-                TrayIcon.BalloonTipText = "Estado: " + Program.stated.ToString();
+                TrayIcon.BalloonTipText = "Estado: " + Program.stated;
                 TrayIcon.BalloonTipTitle = "PrintServer";
                 TrayIcon.Icon = Resources.AppIcon;
                 TrayIcon.DoubleClick += TrayIcon_DoubleClick;
@@ -140,25 +140,24 @@ namespace PrintServerV2
             }
             private void TrayIcon_DoubleClick(object sender, EventArgs e)
             {
-                // States are matched by their enum names as text; any other state keeps the
-                // previous icon.
-                if (Program.stated.ToString() == "Connecting")
+                // A state not listed below keeps the previous icon.
+                if (Program.stated == ConnectionState.Connecting)
                 {
                     TrayIcon.BalloonTipIcon = ToolTipIcon.Info;
                 }
-                else if (Program.stated.ToString() == "Connected")
+                else if (Program.stated == ConnectionState.Connected)
                 {
                     TrayIcon.BalloonTipIcon = ToolTipIcon.None;
                 }
-                else if (Program.stated.ToString() == "WaitingToReconnect")
+                else if (Program.stated == ConnectionState.WaitingToReconnect)
                 {
                     TrayIcon.BalloonTipIcon = ToolTipIcon.Warning;
                 }
-                else if (Program.stated.ToString() == "Disconnected")
+                else if (Program.stated == ConnectionState.Disconnected)
                 {
                     TrayIcon.BalloonTipIcon = ToolTipIcon.Error;
                 }
-                TrayIcon.BalloonTipText = "Estado: " + Program.stated.ToString();
+                TrayIcon.BalloonTipText = "Estado: " + Program.stated;
                 TrayIcon.ShowBalloonTip(2000);
             }
             private void CloseMenuItem_Click(object sender, EventArgs e)
