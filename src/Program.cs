@@ -183,7 +183,7 @@ namespace PrintServerV2
             /// </summary>
             private void OpenDrawer(object sender, EventArgs e)
             {
-                Printer p = new Printer(System.Configuration.ConfigurationManager.AppSettings["Print-Caja-1"], "IBM860");
+                Printer p = new Printer(ConfigurationManager.AppSettings["Print-Caja-1"], "IBM860");
                 p.OpenDrawer();
                 p.PrintDocument();
             }
