@@ -48,7 +48,7 @@ namespace PrintServerV2
                 List<ClassPayment> detailCashs = new List<ClassPayment>();
                 List<ClassPayment> detailPayments = new List<ClassPayment>();
                 ClassUser user = new ClassUser();
-                ClassCashFlow cashFLow = new ClassCashFlow();
+                ClassCashFlow cashFlow = new ClassCashFlow();
                 List<ClassCashFlow> cashFlows = new List<ClassCashFlow>();
             
                 // GetProperty throws KeyNotFoundException when a property is absent, so every
@@ -84,7 +84,7 @@ namespace PrintServerV2
                     // Movement events carry no company_data. The movement print therefore receives
                     // the empty company created above, and its header lines print whatever that
                     // default object holds.
-                    cashFLow = JsonConvert.DeserializeObject<ClassCashFlow>(documentData.GetProperty("cash_flow").ToString());
+                    cashFlow = JsonConvert.DeserializeObject<ClassCashFlow>(documentData.GetProperty("cash_flow").ToString());
                 
                 }
 
@@ -201,7 +201,7 @@ namespace PrintServerV2
 
                 if (dataApi.type == "Movimiento-Caja")
                 {
-                    MovimientoCaja(company, cashFLow, ConfigurationManager.AppSettings["Print-Caja-1"]);
+                    MovimientoCaja(company, cashFlow, ConfigurationManager.AppSettings["Print-Caja-1"]);
                 }
 
             } catch (Exception ex) {
